@@ -556,8 +556,8 @@ namespace ZhuBaoTool
                 byte[] dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
 
                 using var key = ECDsa.Create();
-                key.ImportSubjectPublicKeyInfo(
-                    Convert.FromBase64String(PubKeyB64), out _);
+                ImportSubjectPublicKeyInfo(key,
+                    Convert.FromBase64String(PubKeyB64));
 
                 return key.VerifyData(dataBytes, sigBytes, HashAlgorithmName.SHA256);
             }
@@ -565,6 +565,18 @@ namespace ZhuBaoTool
             {
                 return false;
             }
+        }
+
+        /// <summary>net48 无 ImportSubjectPublicKeyInfo：P-256 公钥的 SubjectPublicKeyInfo 以未压缩点 04||X||Y（各 32 字节）结尾</summary>
+        private static void ImportSubjectPublicKeyInfo(ECDsa key, byte[] spki)
+        {
+            int p = spki.Length - 65;
+            if (p < 0 || spki[p] != 0x04) throw new CryptographicException("公钥格式无效");
+            key.ImportParameters(new ECParameters
+            {
+                Curve = ECCurve.NamedCurves.nistP256,
+                Q = new ECPoint { X = spki.Skip(p + 1).Take(32).ToArray(), Y = spki.Skip(p + 33).ToArray() },
+            });
         }
 
         /// <summary>读取 license.dat，每行返回原始行（含 edition:data:sig 格式）</summary>

@@ -510,9 +510,9 @@ internal static class ZhubaoEngine
                             {
                                 int comma = zs.IndexOf(',');
                                 if (comma > 0 &&
-                                    int.TryParse(zs.AsSpan(0, comma), out int zw) &&
+                                    int.TryParse(zs.Substring(0, comma), out int zw) &&
                                     zw > 0 &&
-                                    int.TryParse(zs.AsSpan(comma + 1), out int zh) &&
+                                    int.TryParse(zs.Substring(comma + 1), out int zh) &&
                                     zh > 0)
                                 {
                                     zhenCx = findX + zw / 2;
@@ -1052,7 +1052,7 @@ internal static class ZhubaoEngine
         // timer therefore never shouts here.
         if (ctx.LastCaptureIdleShoutUtc == null) return;
         double gap = (DateTime.UtcNow - ctx.LastCaptureIdleShoutUtc.Value).TotalSeconds;
-        double eff = baseSec * (0.9 + System.Random.Shared.NextDouble() * 0.2);
+        double eff = baseSec * (0.9 + new System.Random().NextDouble() * 0.2);
         if (gap < eff) return;
         ctx.LogLine("抓宠空闲喊话：重发上一条（距上次成功约 " + (int)gap + " 秒，间隔 " + baseSec + " 秒）");
         await PerformCaptureIdleResendLastChatLineAsync(ctx).ConfigureAwait(false);

@@ -1,0 +1,136 @@
+using ZhuBaoTool;
+
+namespace ZhuBaoTool.Tests;
+
+/// <summary>The engine's entry points, run through ZhubaoSession over the dm stand-in.</summary>
+public sealed class EngineTests : IDisposable
+{
+    /// <summary>Puts the resolution dialog on screen so that step passes quickly.</summary>
+    private static readonly string[] Display = { "xianshi.bmp 10 10", "xiala.bmp 10 40", "fenbianlv.bmp 10 70", "queding.bmp 600 500" };
+
+    private readonly TempRoot _root = new();
+    private readonly LogLines _log = new();
+    private readonly ZhubaoSlotSettings _s = new();
+
+    public void Dispose() => _root.Dispose();
+
+    private ZhubaoSession Session(CancellationToken ct = default, Func<bool>? paused = null) =>
+        // As RunMainAsync seeds it, the client size is the 1280×1024 layout.
+        new(new dmsoft(), IntPtr.Zero, ct, _log.Add, _root.Path, _s, paused ?? (() => false)) { ClientW = 1280, ClientH = 1024 };
+
+    [Fact]
+    public async Task QuickBuyBuysUpToTheTarget()
+    {
+        using var scene = new Scene(Display.Concat(new[] { "goumai.bmp 400 300" }).ToArray());
+        _s.DailyExclusiveMode = 1;
+        _s.DailyQuickBuyCount = 3;
+
+        await ZhubaoEngine.RunOtherTasksAsync(Session());
+
+        Assert.True(_log.Has("第 3 次购买完成"), _log.ToString());
+        Assert.False(_log.Has("第 4 次购买完成"));
+        // The first click selects the item 66 px above the centre of the 32×16 buy picture.
+        Assert.Contains("dm: LeftClick 416,242", scene.Printed);
+    }
+
+    [Fact]
+    public async Task DailyTaskRunsItsFirstStepsFromTheScene()
+    {
+        using var scene = new Scene(Display.Concat(new[] { "beibao.bmp 100 900" }).ToArray());
+        _s.DailyQizhenGe = true;
+
+        await ZhubaoEngine.RunDailyTasksAsync(Session());
+
+        Assert.True(_log.Has("回门派：打开背包"), _log.ToString());
+        Assert.Contains("dm: LeftClick 116,908", scene.Printed);
+        Assert.True(_log.Has("回门派：未识别到回门派卷轴"));
+        Assert.False(_log.Has("奇珍阁结束"));
+    }
+
+    [Fact]
+    public async Task DailyTasksStopWithoutMaterialOrSelection()
+    {
+        using var scene = new Scene(Display);
+        await ZhubaoEngine.RunDailyTasksAsync(Session());
+        Assert.True(_log.Has("未选择可执行任务"), _log.ToString());
+
+        File.Delete(_root.Combine("img", "richang", "gongneng.bmp"));
+        _s.DailyQizhenGe = true;
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => ZhubaoEngine.RunDailyTasksAsync(Session()));
+        Assert.Contains("缺少日常素材", ex.Message);
+        Assert.Contains("gongneng.bmp", ex.Message);
+    }
+
+    [Fact]
+    public async Task AccountSwitchRefusesAnEmptyListAndABlankAccount()
+    {
+        using var scene = new Scene();
+        Assert.False(await ZhubaoEngine.SwitchToNextAccountAsync(Session()));
+        Assert.True(_log.Has("滚号：账号列表为空"));
+
+        _s.Accounts.Add(new AccountInfo { Username = "" });
+        Assert.False(await ZhubaoEngine.SwitchToNextAccountAsync(Session()));
+        Assert.True(_log.Has("滚号：账号 1 未配置，停止"));
+        Assert.Equal(-1, _s.CurrentAccountIndex);
+    }
+
+    [Fact]
+    public async Task CaptureReportsAMissingDictionaryOrTemplate()
+    {
+        using var scene = new Scene(Display);
+        File.Delete(_root.Combine("字库.txt"));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => ZhubaoEngine.RunMainAsync(Session()));
+        Assert.Contains("字库.txt", ex.Message);
+
+        File.WriteAllText(_root.Combine("字库.txt"), "");
+        foreach (var f in Directory.GetFiles(_root.Combine("img", "zhuabb", "1")))
+            File.Delete(f);
+        ex = await Assert.ThrowsAsync<InvalidOperationException>(() => ZhubaoEngine.RunMainAsync(Session()));
+        Assert.Contains("缺少模板图", ex.Message);
+    }
+
+    [Fact]
+    public async Task CancellingAWaitEndsTheRun()
+    {
+        using var scene = new Scene(Display);
+        _s.DailyExclusiveMode = 3;
+        using var cts = new CancellationTokenSource();
+        var ctx = Session(cts.Token);
+
+        var run = ZhubaoEngineStaRunner.RunAsync(() => ZhubaoEngine.RunOtherTasksAsync(ctx), cts.Token);
+        while (!_log.Has("自动喊话：发送上一条") && !run.IsCompleted)
+            await Task.Delay(50);
+        // The shout loop now waits out its interval (at least 360 s).
+        cts.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        Assert.Contains("dm: KeyPress 13", scene.Printed);
+    }
+
+    [Fact]
+    public async Task PauseUnbindsAndRebindsUntilTheRebindHolds()
+    {
+        using var scene = new Scene();
+        bool paused = true;
+        int entered = 0, left = 0;
+        var ctx = Session(paused: () => paused);
+        ctx.EnterPause = () => entered++;
+        // The first rebind fails, as the panel's LeavePause does, and puts the run back into pause.
+        ctx.LeavePause = () => paused = ++left == 1;
+
+        var wait = ctx.DelayMsAsync(10);
+        await Task.Delay(400);
+        Assert.False(wait.IsCompleted);
+        Assert.Equal(1, entered);
+
+        paused = false;
+        await Task.Delay(400);
+        Assert.False(wait.IsCompleted);
+        Assert.Equal(1, left);
+
+        paused = false;
+        await wait;
+        Assert.Equal(2, left);
+        Assert.Equal(1, entered);
+    }
+}
