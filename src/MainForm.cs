@@ -10,6 +10,7 @@ internal sealed class MainForm : Form
 {
     /// <summary>Delay between the last edit and the queued save.</summary>
     private const int SaveSoonMs = 800;
+    private const int SlotPanelWidth = 224;
 
     private readonly string _contentRoot;
     private readonly ZhubaoSlotSettings _settings;
@@ -26,7 +27,7 @@ internal sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = ZhubaoUiTheme.Bg;
         Font = ZhubaoUiTheme.UiFont(9f);
-        ClientSize = new Size(480, 300);
+        ClientSize = new Size(520, 300);
         MinimumSize = new Size(420, 320);
 
         _logBox.Dock = DockStyle.Fill;
@@ -41,9 +42,11 @@ internal sealed class MainForm : Form
             SaveSettings();
         };
 
+        // A little wider than the panel's minimum, so that all three task tabs show in the strip.
         _slotPanel = new ZhubaoSlotPanel(_settings, contentRoot, AppendLog, ScheduleSave, SaveSettings)
         {
             Dock = DockStyle.Left,
+            Width = SlotPanelWidth,
         };
 
         // The fill control is added first so that the docked panel keeps its width on the left.

@@ -28,8 +28,6 @@ internal static class ZhubaoSlotUiLayout
     /// <summary>两列表单（标签列 + 字段列），rows 行固定行高。</summary>
     public static TableLayoutPanel CreateCaptureTiwuFormGrid(int rows, float rowHeight)
     {
-        if (rows < 1)
-            throw new ArgumentOutOfRangeException(nameof(rows));
         var grid = new TableLayoutPanel
         {
             Dock = DockStyle.Top,
@@ -157,13 +155,6 @@ internal static class ZhubaoSlotUiLayout
     /// <summary>单行表格：widths 为 0 的列自动宽度，其余为固定像素。</summary>
     public static TableLayoutPanel CreateZhubaoTiwuInlineTable(int height, Control[] cells, int[] widths)
     {
-        if (cells == null)
-            throw new ArgumentNullException(nameof(cells));
-        if (widths == null)
-            throw new ArgumentNullException(nameof(widths));
-        if (cells.Length != widths.Length)
-            throw new ArgumentException("cells 与 widths 数量须一致。", nameof(widths));
-
         var table = new TableLayoutPanel
         {
             ColumnCount = cells.Length,
@@ -209,10 +200,6 @@ internal static class ZhubaoSlotUiLayout
     /// <summary>放入表单单元格；未停靠的控件在行内垂直居中、左对齐。</summary>
     public static void AddFormGridCell(TableLayoutPanel grid, Control c, int col, int row)
     {
-        if (col < 0 || col >= grid.ColumnCount)
-            throw new ArgumentOutOfRangeException(nameof(col));
-        if (row < 0 || row >= grid.RowCount)
-            throw new ArgumentOutOfRangeException(nameof(row));
         // Setting Anchor would clear Dock, so docked controls (the row labels) are left as they are.
         if (c.Dock == DockStyle.None)
             c.Anchor = AnchorStyles.Left;

@@ -19,7 +19,6 @@ namespace ZhuBaoTool;
 internal sealed class dmsoft
 {
     private string _path = "";
-    private readonly Dictionary<int, string> _dicts = new();
     private int _x;
     private int _y;
 
@@ -40,12 +39,8 @@ internal sealed class dmsoft
         return 1;
     }
 
-    /// <summary>Remembers the dictionary file; 1 when it exists.</summary>
-    public int SetDict(int index, string file)
-    {
-        _dicts[index] = file ?? "";
-        return File.Exists(file) ? 1 : 0;
-    }
+    /// <summary>1 when the dictionary file exists (texts come from the scene, not from it).</summary>
+    public int SetDict(int index, string file) => File.Exists(file) ? 1 : 0;
 
     public int UseDict(int index) => 1;
 
