@@ -14,6 +14,13 @@ public sealed class EngineTests : IDisposable
 
     public void Dispose() => _root.Dispose();
 
+    private static async Task Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
     private ZhubaoSession Session(CancellationToken ct = default, Func<bool>? paused = null) =>
         // As RunMainAsync seeds it, the client size is the 1280×1024 layout.
         new(new dmsoft(), IntPtr.Zero, ct, _log.Add, _root.Path, _s, paused ?? (() => false)) { ClientW = 1280, ClientH = 1024 };
@@ -56,7 +63,10 @@ public sealed class EngineTests : IDisposable
 
         File.Delete(_root.Combine("img", "richang", "gongneng.bmp"));
         _s.DailyQizhenGe = true;
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => ZhubaoEngine.RunDailyTasksAsync(Session()));
+        // Through the runner, as the panel starts it: the error comes out as itself.
+        var ctx = Session();
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => ZhubaoEngineStaRunner.RunAsync(() => ZhubaoEngine.RunDailyTasksAsync(ctx), default));
         Assert.Contains("缺少日常素材", ex.Message);
         Assert.Contains("gongneng.bmp", ex.Message);
     }
@@ -98,8 +108,7 @@ public sealed class EngineTests : IDisposable
         var ctx = Session(cts.Token);
 
         var run = ZhubaoEngineStaRunner.RunAsync(() => ZhubaoEngine.RunOtherTasksAsync(ctx), cts.Token);
-        while (!_log.Has("自动喊话：发送上一条") && !run.IsCompleted)
-            await Task.Delay(50);
+        await Until(() => _log.Has("自动喊话：发送上一条") || run.IsCompleted);
         // The shout loop now waits out its interval (at least 360 s).
         cts.Cancel();
 
@@ -119,14 +128,13 @@ public sealed class EngineTests : IDisposable
         ctx.LeavePause = () => paused = ++left == 1;
 
         var wait = ctx.DelayMsAsync(10);
-        await Task.Delay(400);
+        await Until(() => entered == 1);
         Assert.False(wait.IsCompleted);
-        Assert.Equal(1, entered);
 
         paused = false;
-        await Task.Delay(400);
+        await Until(() => left == 1);
+        Assert.True(paused);
         Assert.False(wait.IsCompleted);
-        Assert.Equal(1, left);
 
         paused = false;
         await wait;
