@@ -31,8 +31,8 @@ internal sealed class ZhubaoDailyTasksTabPanel : UserControl
 
     public ZhubaoDailyTasksTabPanel(Action onChanged, Action onAccountMgmt)
     {
-        _onChanged = onChanged ?? throw new ArgumentNullException(nameof(onChanged));
-        _onAccountMgmt = onAccountMgmt ?? throw new ArgumentNullException(nameof(onAccountMgmt));
+        _onChanged = onChanged;
+        _onAccountMgmt = onAccountMgmt;
         BackColor = ZhubaoUiTheme.Bg;
         Dock = DockStyle.Fill;
         Font = ZhubaoUiTheme.UiFont(9f, FontStyle.Regular);

@@ -41,7 +41,7 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
 
     public ZhubaoOtherFeaturesTabPanel(Action onChanged)
     {
-        _onChanged = onChanged ?? throw new ArgumentNullException(nameof(onChanged));
+        _onChanged = onChanged;
         _modeRadios = new[] { _courtSkip, _quickBuy, _shaxing, _autoShout };
         BackColor = ZhubaoUiTheme.Bg;
         Dock = DockStyle.Fill;
@@ -54,9 +54,9 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
         var grid = new TableLayoutPanel
         {
             Dock = DockStyle.Top,
-            Height = RowHeight * 5 + 2,
+            Height = RowHeight * 4 + 2,
             ColumnCount = 3,
-            RowCount = 5,
+            RowCount = 4,
             GrowStyle = TableLayoutPanelGrowStyle.FixedSize,
             BackColor = ZhubaoUiTheme.Bg,
             Margin = Padding.Empty,
@@ -65,7 +65,7 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80F));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 38F));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < 4; i++)
             grid.RowStyles.Add(new RowStyle(SizeType.Absolute, RowHeight));
 
         for (var i = 0; i < _modeRadios.Length; i++)
@@ -87,20 +87,6 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
 
         AddNumberField(grid, "数量", _quickBuyCount, ModeQuickBuy);
         AddNumberField(grid, "间隔秒", _autoShoutInterval, ModeAutoShout);
-
-        var hint = new Label
-        {
-            Text = "单选，点「开始」执行所选一项",
-            AutoSize = true,
-            Anchor = AnchorStyles.Left,
-            Margin = Padding.Empty,
-            BackColor = Color.Transparent,
-        };
-        ZhubaoUiTheme.StyleLabel(hint, large: false);
-        hint.Font = ZhubaoUiTheme.UiFont(8.5f);
-        hint.ForeColor = ZhubaoUiTheme.TextMuted;
-        grid.Controls.Add(hint, 0, 4);
-        grid.SetColumnSpan(hint, 3);
 
         Controls.Add(grid);
     }
@@ -142,7 +128,6 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
                 _modeRadios[i].Checked = i == mode;
             _quickBuyCount.Text = Math.Max(QuickBuyMin, slot.DailyQuickBuyCount).ToString();
             _autoShoutInterval.Text = ClampInterval(slot.DailyAutoShoutIntervalSec).ToString();
-            RefreshAuxiliaryEnabled(!_running);
         }
         finally
         {

@@ -11,7 +11,6 @@
 #define _POSIX_C_SOURCE 200809L
 
 #include <stdint.h>
-#include <string.h>
 #include <sys/stat.h>
 #include <sys/statvfs.h>
 #include <X11/Xlib.h>
@@ -116,11 +115,9 @@ EXPORT int ShowWindow(void *hwnd, int cmd)
     XWindowAttributes attr;
     if (!attributes(hwnd, &attr))
         return 0;
+    /* NativeWin passes only SW_RESTORE (cmd) */
     int was_visible = attr.map_state != IsUnmapped;
-    if (cmd == 0)
-        XUnmapWindow(dpy, to_window(hwnd));
-    else
-        XMapRaised(dpy, to_window(hwnd));
+    XMapRaised(dpy, to_window(hwnd));
     XFlush(dpy);
     return was_visible;
 }
@@ -142,28 +139,16 @@ EXPORT int SetForegroundWindow(void *hwnd)
     return 1;
 }
 
-static void copy_out(char *dst, int size, const char *src)
-{
-    if (!dst || size <= 0)
-        return;
-    strncpy(dst, src, (size_t)size - 1);
-    dst[size - 1] = '\0';
-}
-
 EXPORT int GetVolumeInformation(const char *root, char *volName, int volNameSize,
                                 unsigned *serial, unsigned *maxComponentLen, unsigned *fsFlags,
                                 char *fsName, int fsNameSize)
 {
-    (void)root; /* callers ask for "C:\\"; the root filesystem plays that part */
+    /* callers ask for "C:\\" and read only the serial; the root filesystem plays that part */
 
     uint64_t id = 0;
-    unsigned long namemax = 255;
     struct statvfs vfs;
-    if (statvfs("/", &vfs) == 0) {
+    if (statvfs("/", &vfs) == 0)
         id = (uint64_t)vfs.f_fsid;
-        if (vfs.f_namemax)
-            namemax = vfs.f_namemax;
-    }
     if (id == 0) {
         struct stat st;
         if (stat("/", &st) == 0)
@@ -172,11 +157,5 @@ EXPORT int GetVolumeInformation(const char *root, char *volName, int volNameSize
 
     if (serial) /* fold to the 32 bits a volume serial has */
         *serial = (unsigned)(id ^ (id >> 32));
-    if (maxComponentLen)
-        *maxComponentLen = (unsigned)namemax;
-    if (fsFlags)
-        *fsFlags = 0;
-    copy_out(volName, volNameSize, "");
-    copy_out(fsName, fsNameSize, "NTFS");
     return 1;
 }

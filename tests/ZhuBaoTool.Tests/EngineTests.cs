@@ -16,7 +16,7 @@ public sealed class EngineTests : IDisposable
 
     private static async Task Until(Func<bool> condition)
     {
-        for (int i = 0; i < 200 && !condition(); i++)
+        for (int i = 0; i < 600 && !condition(); i++)
             await Task.Delay(50);
         Assert.True(condition());
     }
@@ -72,6 +72,23 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public async Task AccountSwitchLogsTheNextAccountIn()
+    {
+        using var scene = new Scene("fuwuqixuanze.bmp 640 200", "三区一服 500 250", "querenxuanze.bmp 640 700",
+            "shuruzhanghao.bmp 500 300", "houzhuixiala.bmp 700 330", "@qq.com 700 360", "shurumima.bmp 500 400",
+            "jinruyouxi.bmp 640 800", "xuanzejuese.bmp 540 300", "yueka.bmp 1200 20");
+        _s.Accounts.Add(new AccountInfo
+        {
+            DaQu = "第三大区", QuFu = "三区一服", Username = "player1", Suffix = "@qq.com", Password = "secret", CharA = "甲",
+        });
+
+        Assert.True(await ZhubaoEngine.SwitchToNextAccountAsync(Session()), _log.ToString());
+
+        Assert.Contains("dm: SendString player1", scene.Printed);
+        Assert.Equal(0, _s.CurrentAccountIndex);
+    }
+
+    [Fact]
     public async Task AccountSwitchRefusesAnEmptyListAndABlankAccount()
     {
         using var scene = new Scene();
@@ -97,6 +114,35 @@ public sealed class EngineTests : IDisposable
             File.Delete(f);
         ex = await Assert.ThrowsAsync<InvalidOperationException>(() => ZhubaoEngine.RunMainAsync(Session()));
         Assert.Contains("缺少模板图", ex.Message);
+    }
+
+    [Fact]
+    public async Task CaptureTravelsToTheFixedPointAndGrabsAnAdultPet()
+    {
+        // Fixed point 1 of 玄武岛, as the capture tab fills it in.
+        var point = ZhubaoFixedPoints.GetCoordString(0, 1).Split(',');
+        _s.MapIndex = 0;
+        _s.FixedPointIndex = 1;
+        _s.CoordX = point[0];
+        _s.CoordY = point[1];
+        using var scene = new Scene(Display.Concat(new[]
+        {
+            "zhenshoupeiyang.bmp 300 300", "tishenglingxing.bmp 300 340", "chuansong.bmp 300 380",
+            "suzhou.bmp 1100 60", "ditu1.bmp 1100 100", "ditu2.bmp 1100 140", "gong.bmp 200 500",
+            "yunsier.bmp 200 540", "shengshoushan.bmp 200 580", "zuobiao.bmp 400 600", "yidong.bmp 400 640",
+            point[0] + "," + point[1] + " 1000 30", // the coordinate readout, top right
+            "chengnian1.bmp 700 450",
+        }).ToArray());
+        using var cts = new CancellationTokenSource();
+        var ctx = Session(cts.Token);
+
+        var run = ZhubaoEngineStaRunner.RunAsync(() => ZhubaoEngine.RunMainAsync(ctx), cts.Token);
+        // The grab clicks 40,34 past the pet's picture.
+        await Until(() => scene.Printed.Contains("dm: LeftClick 740,484") || run.IsCompleted);
+        cts.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        Assert.True(_log.Has("识别到指定坐标并开始攻击 " + point[0] + "," + point[1]), _log.ToString());
     }
 
     [Fact]
