@@ -51,12 +51,14 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
 
     private void BuildUi()
     {
+        // One row per mode.
+        var rows = _modeRadios.Length;
         var grid = new TableLayoutPanel
         {
             Dock = DockStyle.Top,
-            Height = RowHeight * 4 + 2,
+            Height = RowHeight * rows + 2,
             ColumnCount = 3,
-            RowCount = 4,
+            RowCount = rows,
             GrowStyle = TableLayoutPanelGrowStyle.FixedSize,
             BackColor = ZhubaoUiTheme.Bg,
             Margin = Padding.Empty,
@@ -65,7 +67,7 @@ internal sealed class ZhubaoOtherFeaturesTabPanel : UserControl
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80F));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 38F));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-        for (var i = 0; i < 4; i++)
+        for (var i = 0; i < rows; i++)
             grid.RowStyles.Add(new RowStyle(SizeType.Absolute, RowHeight));
 
         for (var i = 0; i < _modeRadios.Length; i++)
