@@ -233,16 +233,16 @@ internal sealed class GunHaoSettingsForm : Form
         var tag = new RowTag();
 
         // DropDownList combos only accept listed items, so a saved value missing from the data
-        // file does not show as selected.
+        // file is added to its combo; it then shows as selected and Save writes it back.
         var daQuCombo = MakeCombo();
         daQuCombo.Items.AddRange(_daQuList.Cast<object>().ToArray());
-        if (acc != null) daQuCombo.Text = acc.DaQu;
+        if (acc != null) SelectSaved(daQuCombo, acc.DaQu);
         tag.DaQu = daQuCombo;
 
         var quFuCombo = MakeCombo();
         var quFuList = GetQuFuList(acc?.DaQu ?? "");
         quFuCombo.Items.AddRange(quFuList.Cast<object>().ToArray());
-        if (acc != null) quFuCombo.Text = acc.QuFu;
+        if (acc != null) SelectSaved(quFuCombo, acc.QuFu);
 
         // 大区变化时更新区服
         daQuCombo.SelectedIndexChanged += (_, _) =>
@@ -261,7 +261,7 @@ internal sealed class GunHaoSettingsForm : Form
 
         var suffixCombo = MakeCombo();
         suffixCombo.Items.AddRange(_suffixList.Cast<object>().ToArray());
-        if (acc != null) suffixCombo.Text = acc.Suffix;
+        if (acc != null) SelectSaved(suffixCombo, acc.Suffix);
         tag.Suffix = suffixCombo;
 
         var pwBox = MakeTextBox();
@@ -299,7 +299,11 @@ internal sealed class GunHaoSettingsForm : Form
     private void FullRebuild()
     {
         // Clearing detaches the controls, but each row's controls stay referenced by its RowTag
-        // and are reattached below. Deleted rows are simply not reattached.
+        // and are reattached below. Header labels, filler panels and deleted rows' controls are
+        // disposed first, so their window handles are released.
+        var kept = _rowTags.SelectMany(t => new Control[] { t.DaQu, t.QuFu, t.Username, t.Suffix, t.Password, t.CharSlot, t.DeleteBtn });
+        foreach (var c in _rowsTable.Controls.Cast<Control>().Except(kept).Where(c => c != _addBtn).ToList())
+            c.Dispose();
         _rowsTable.Controls.Clear();
         _rowsTable.RowStyles.Clear();
         // Setting the count to 0 and then back to 1 leaves only the header row before the rows are
@@ -405,6 +409,12 @@ internal sealed class GunHaoSettingsForm : Form
         // Returns the stored list itself. Callers only copy its items into combo Items, so the map
         // is never changed through it.
         return _quFuMap.TryGetValue(daQu, out var list) ? list : new();
+    }
+
+    private static void SelectSaved(ComboBox combo, string value)
+    {
+        if (!string.IsNullOrEmpty(value) && !combo.Items.Contains(value)) combo.Items.Add(value);
+        combo.Text = value;
     }
 
     private static ComboBox MakeCombo() => new()

@@ -295,7 +295,7 @@ internal sealed class ZhubaoCaptureTiwuTabPanel : UserControl
             _captureIdleShoutInterval.Text = CaptureIdleShoutMin.ToString();
         }
         // Values above the maximum are clamped without a message, so 100000 becomes 86400. Text
-        // that is not an integer yields the fallback.
+        // that is not an integer yields the fallback, clamped the same way (333 becomes 360).
         slot.CaptureIdleShoutIntervalSec = ParseCaptureIdleShoutInterval(_captureIdleShoutInterval.Text, fallback);
     }
 
@@ -558,11 +558,11 @@ internal sealed class ZhubaoCaptureTiwuTabPanel : UserControl
 
     private static int ParseCaptureIdleShoutInterval(string text, int fallback)
     {
-        // Text that is not an integer returns the fallback unchanged and unclamped. Otherwise the
-        // value is clamped into 360 to 86400, so "10" becomes 360.
+        // Text that is not an integer uses the fallback. Either value is clamped into 360 to
+        // 86400, so "10" becomes 360.
         if (!int.TryParse(text.Trim(), out var v))
         {
-            return fallback;
+            v = fallback;
         }
 
         if (v < CaptureIdleShoutMin)

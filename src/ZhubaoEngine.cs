@@ -48,7 +48,8 @@ internal static class ZhubaoEngine
             return true;
         ctx.LogLine("检测到小怪兽来袭，停止攻击");
         // Per the log, pressing l here stops attacking while the monster is near. The same key is
-        // pressed again at the end of this method to resume once the monster has gone.
+        // pressed again at the end of this method to resume once the monster has gone, and before
+        // a timeout returns, so every return leaves auto attack on as it was.
         await ctx.KeyComboAsync("l").ConfigureAwait(false);
 
         // Polls every 500 ms until both pictures are gone. The counter is tested only after the
@@ -64,6 +65,7 @@ internal static class ZhubaoEngine
             if (monsterWaitIter >= 60)
             {
                 ctx.LogLine("小怪兽检测超时（30秒），跳过本轮");
+                await ctx.KeyComboAsync("l").ConfigureAwait(false);
                 return false;
             }
         }
@@ -91,6 +93,7 @@ internal static class ZhubaoEngine
                     if (monsterWaitIter >= 60)
                     {
                         ctx.LogLine("小怪兽检测超时（30秒），跳过本轮");
+                        await ctx.KeyComboAsync("l").ConfigureAwait(false);
                         return false;
                     }
                 }
@@ -849,6 +852,8 @@ internal static class ZhubaoEngine
 
             ctx.Ct.ThrowIfCancellationRequested();
             bool restart = false;
+            // A kept pet stays in the list, so the next search starts below it.
+            int searchFromY = 0;
 
             for (int phase = 0; phase < 3; phase++)
             {
@@ -872,8 +877,9 @@ internal static class ZhubaoEngine
                 }
 
                 int nx, ny;
-                // No "啊" entry in view means no renamed pet is left to check, so cleanup finishes.
-                if (ctx.Dm.FindStr(findX - 20, findY, findX + 80, findY + 170, "啊", "fffdea-000000", 0.9, out nx, out ny) == -1 ||
+                // No "啊" entry in view below the kept pets means no renamed pet is left to check, so
+                // cleanup finishes.
+                if (ctx.Dm.FindStr(findX - 20, Math.Max(findY, searchFromY), findX + 80, findY + 170, "啊", "fffdea-000000", 0.9, out nx, out ny) == -1 ||
                     nx < 0 || ny < 0)
                 {
                     ctx.LogLine("未识别已改名珍兽，清理完成");
@@ -881,12 +887,13 @@ internal static class ZhubaoEngine
                 }
 
                 ctx.LogLine("检测到已改名珍兽，检查根骨");
+                int petY = ny;
                 ctx.Dm.MoveTo(nx + 25, ny + 10);
                 await ctx.DelayMsAsync(50).ConfigureAwait(false);
                 ctx.Dm.LeftClick();
                 await ctx.DelayMsAsync(500).ConfigureAwait(false);
                 // Only root bone 7 or 8 is released here. Any other value gets an esc press, and
-                // the next phase looks at the list again.
+                // the next phase looks at the list below that pet.
                 if (ctx.RegionFind(5, "gengu7.bmp|gengu8.bmp", th, out nx, out ny) != -1 && nx >= 0 && ny >= 0)
                 {
                     ctx.LogLine("根骨7或8，放生");
@@ -900,6 +907,7 @@ internal static class ZhubaoEngine
                 }
                 else
                 {
+                    searchFromY = petY + 1;
                     await ctx.KeyComboAsync("esc").ConfigureAwait(false);
                     await ctx.DelayMsAsync(300).ConfigureAwait(false);
                 }
@@ -936,6 +944,8 @@ internal static class ZhubaoEngine
 
             ctx.Ct.ThrowIfCancellationRequested();
             bool releaseRestart = false;
+            // A kept pet stays in the list, so the next search starts below it.
+            int searchFromY = 0;
 
             while (true)
             {
@@ -959,7 +969,7 @@ internal static class ZhubaoEngine
                 }
 
                 int nx, ny;
-                if (ctx.Dm.FindStr(findX - 20, findY, findX + 80, findY + 170, "啊", "fffdea-000000", 0.9, out nx, out ny) == -1 ||
+                if (ctx.Dm.FindStr(findX - 20, Math.Max(findY, searchFromY), findX + 80, findY + 170, "啊", "fffdea-000000", 0.9, out nx, out ny) == -1 ||
                     nx < 0 || ny < 0)
                 {
                     ctx.LogLine("未识别已改名珍兽，清理完成");
@@ -967,11 +977,12 @@ internal static class ZhubaoEngine
                 }
 
                 ctx.LogLine("检测到已改名珍兽，检查根骨");
+                int petY = ny;
                 ctx.Dm.MoveTo(nx + 25, ny + 10);
                 await ctx.DelayMsAsync(50).ConfigureAwait(false);
                 ctx.Dm.LeftClick();
                 await ctx.DelayMsAsync(500).ConfigureAwait(false);
-                // 4–6 is released. Any other value gets esc and the loop searches again.
+                // 4–6 is released. Any other value gets esc and the loop searches below that pet.
                 if (ctx.RegionFind(5, "gengu4.bmp|gengu5.bmp|gengu6.bmp", th, out nx, out ny) != -1 && nx >= 0 && ny >= 0)
                 {
                     ctx.LogLine("根骨4-6，放生");
@@ -985,6 +996,7 @@ internal static class ZhubaoEngine
                 }
                 else
                 {
+                    searchFromY = petY + 1;
                     await ctx.KeyComboAsync("esc").ConfigureAwait(false);
                     await ctx.DelayMsAsync(300).ConfigureAwait(false);
                 }

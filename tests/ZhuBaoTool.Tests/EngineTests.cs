@@ -1,3 +1,4 @@
+using System.Reflection;
 using ZhuBaoTool;
 
 namespace ZhuBaoTool.Tests;
@@ -143,6 +144,37 @@ public sealed class EngineTests : IDisposable
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.True(_log.Has("识别到指定坐标并开始攻击 " + point[0] + "," + point[1]), _log.ToString());
+    }
+
+    private Task Private(string method, ZhubaoSession ctx) => ZhubaoEngineStaRunner.RunAsync(() =>
+        (Task)typeof(ZhubaoEngine).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { ctx, 0.9 })!,
+        ctx.Ct);
+
+    [Fact]
+    public async Task BagCleanupsStepPastAKeptPetToTheNextOne()
+    {
+        foreach (var method in new[] { "Wu7LowBagCleanAsync", "ClearBag78Async" })
+        {
+            // Two renamed pets under the list, and no root-bone picture that either cleanup releases.
+            using var scene = new Scene("zhenshouliebiao.bmp 100 100", "啊 100 120", "啊 100 150");
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+            await Private(method, Session(cts.Token));
+
+            Assert.Contains("dm: MoveTo 125,160", scene.Printed);
+        }
+        Assert.True(_log.Has("未识别已改名珍兽，清理完成"), _log.ToString());
+    }
+
+    [Fact]
+    public async Task MonsterTimeoutTurnsAttackBackOn()
+    {
+        using var scene = new Scene("xiaoguaishou1.bmp 600 400");
+        var ctx = Session();
+        Assert.False(await (Task<bool>)typeof(ZhubaoEngine).GetMethod("SmallMonsterAsync", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { ctx, 0.9 })!);
+        // Once to stop attacking when the monster came, once to start again.
+        Assert.Equal(2, scene.Printed.Split('\n').Count(l => l.Trim() == "dm: KeyPress 76"));
     }
 
     [Fact]

@@ -125,4 +125,16 @@ public sealed class UiTests : IDisposable
         var only = Assert.Single(accounts);
         Assert.Equal(("new", "第三大区", 2), (only.Username, only.DaQu, only.SelectedChar));
     }
+
+    [Fact]
+    public void AccountDialogKeepsSavedValuesMissingFromTheDataFile()
+    {
+        var accounts = new List<AccountInfo> { new() { DaQu = "第九大区", QuFu = "九区一服", Username = "player9", Suffix = "@example.com" } };
+        using var dlg = new GunHaoSettingsForm(accounts, _root.Path);
+        dlg.Show();
+        Ui.Find<Button>(dlg, "保存").PerformClick();
+
+        var only = Assert.Single(accounts);
+        Assert.Equal(("第九大区", "九区一服", "@example.com"), (only.DaQu, only.QuFu, only.Suffix));
+    }
 }
