@@ -146,9 +146,9 @@ public sealed class EngineTests : IDisposable
         Assert.True(_log.Has("识别到指定坐标并开始攻击 " + point[0] + "," + point[1]), _log.ToString());
     }
 
-    private Task Private(string method, ZhubaoSession ctx) => ZhubaoEngineStaRunner.RunAsync(() =>
-        (Task)typeof(ZhubaoEngine).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { ctx, 0.9 })!,
-        ctx.Ct);
+    /// <summary>One of the engine's private steps, with the 0.9 threshold.</summary>
+    private static Task Private(string method, ZhubaoSession ctx) =>
+        (Task)typeof(ZhubaoEngine).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { ctx, 0.9 })!;
 
     [Fact]
     public async Task BagCleanupsStepPastAKeptPetToTheNextOne()
@@ -170,9 +170,7 @@ public sealed class EngineTests : IDisposable
     public async Task MonsterTimeoutTurnsAttackBackOn()
     {
         using var scene = new Scene("xiaoguaishou1.bmp 600 400");
-        var ctx = Session();
-        Assert.False(await (Task<bool>)typeof(ZhubaoEngine).GetMethod("SmallMonsterAsync", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object[] { ctx, 0.9 })!);
+        Assert.False(await (Task<bool>)Private("SmallMonsterAsync", Session()));
         // Once to stop attacking when the monster came, once to start again.
         Assert.Equal(2, scene.Printed.Split('\n').Count(l => l.Trim() == "dm: KeyPress 76"));
     }
