@@ -370,17 +370,8 @@ internal static class ZhubaoEngine
         return 1;
     }
 
-    /// <summary>
-    /// Passes every argument straight through to TiWuFlowCoreAsync.
-    /// </summary>
-    private static Task<bool> TiWuFlowAsync(ZhubaoSession ctx, bool closeFirst, bool materialSimplify,
-        double th, int rw, int rh, string coordX, string coordY, int mapIdx)
-    {
-        return TiWuFlowCoreAsync(ctx, closeFirst, materialSimplify, th, rw, rh, coordX, coordY, mapIdx);
-    }
-
     /// <summary>回城提悟性；循环直到完成、中断或判定需重新初始化。</summary>
-    private static async Task<bool> TiWuFlowCoreAsync(ZhubaoSession ctx, bool closeFirst, bool materialSimplify,
+    private static async Task<bool> TiWuFlowAsync(ZhubaoSession ctx, bool closeFirst, bool materialSimplify,
         double th, int rw, int rh, string coordX, string coordY, int mapIdx)
     {
         // Refreshes the window size first, because later clicks use offsets from found pictures.
@@ -642,9 +633,8 @@ internal static class ZhubaoEngine
                                         if (savvy == 9) savvy9 = true;
                                         // wu7LowClear is set only when the value is 7 now and 4–6
                                         // was seen earlier in this attempt, meaning kept 4–6 pets
-                                        // are now useless. & on two bools evaluates both sides but
-                                        // gives the same result as &&.
-                                        if (savvy == 7 & hadLow45) wu7LowClear = true;
+                                        // are now useless.
+                                        if (savvy == 7 && hadLow45) wu7LowClear = true;
                                         goFarm = true;
                                         break;
                                     }
@@ -652,7 +642,7 @@ internal static class ZhubaoEngine
                                     // The material is dragged from a point 35 px left and 15 px
                                     // above its picture. The raise button is then clicked if it is
                                     // visible.
-                                    ctx.Dm.MoveTo(findX + -35, findY + -15);
+                                    ctx.Dm.MoveTo(findX - 35, findY - 15);
                                     await ctx.DelayMsAsync(50).ConfigureAwait(false);
                                     ctx.Dm.LeftClick();
                                     await ctx.DelayMsAsync(200).ConfigureAwait(false);
@@ -1361,7 +1351,7 @@ internal static class ZhubaoEngine
                 // Bag sort. Each outer pass releases variants and babies over two rounds (scroll
                 // down after the first, up after the second), then handles adults the same way. It
                 // repeats until 10 items are processed or a pass changes nothing.
-                ZhubaoEngine.BagScanState bagGrab = new ZhubaoEngine.BagScanState();
+                var bagGrab = new BagScanState();
                 while (true)
                 {
                     ctx.Ct.ThrowIfCancellationRequested();
@@ -1471,7 +1461,7 @@ internal static class ZhubaoEngine
             // Idle recovery, once idleMax passes go by without a target.
             if (idleCount >= idleMax)
             {
-                // On the farming map, if the coordinates match, key code 76 is pressed and the
+                // On the farming map, if the coordinates match, l is pressed and the
                 // auto-attack picture is looked for, with one retry after 2 s. If attack is
                 // confirmed, the idle count resets and no path is run. Otherwise the pet walks
                 // back to the spot.
@@ -1479,14 +1469,14 @@ internal static class ZhubaoEngine
                 {
                     if (CurrentCoordInTolerance(ctx, coordX, coordY))
                     {
-                        ctx.Dm.KeyPress(76);
+                        ctx.Dm.KeyPress(ZhubaoSession.KeyVk("l"));
                         await ctx.DelayMsAsync(300).ConfigureAwait(false);
                         bool hasKz = ctx.RegionFind(5, "kaishizhandou.bmp", th, out int kzX, out int kzY) != -1;
                         if (!hasKz)
                         {
                             ctx.LogLine("未检测到自动攻击，等待2秒再试");
                             await ctx.DelayMsAsync(2000).ConfigureAwait(false);
-                            ctx.Dm.KeyPress(76);
+                            ctx.Dm.KeyPress(ZhubaoSession.KeyVk("l"));
                             await ctx.DelayMsAsync(300).ConfigureAwait(false);
                             hasKz = ctx.RegionFind(5, "kaishizhandou.bmp", th, out kzX, out kzY) != -1;
                         }
@@ -2608,7 +2598,7 @@ internal static class ZhubaoEngine
             ctx.LogLine("刷煞星：等待到达NPC");
             // Waits up to 120 s at 400 ms steps for the NPC challenge button, then checks once
             // more to decide whether it timed out.
-            for (int qingsongWait = 0; qingsongWait < 120000; qingsongWait += 400)
+            for (int npcWait = 0; npcWait < 120000; npcWait += 400)
             {
                 ctx.Ct.ThrowIfCancellationRequested();
                 await ShaxingTryCancelAsync(ctx, th).ConfigureAwait(false);
@@ -3284,7 +3274,7 @@ internal static class ZhubaoEngine
             ctx.LogLine($"滚号：已切换到账号 {nextIdx + 1}");
             return true;
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             ctx.LogLine("滚号：被取消");
             return false;
@@ -3380,8 +3370,8 @@ internal static class ZhubaoEngine
                 var daquPos = await WaitForTextAsync(ctx, acc.DaQu, "d6a506-000000", 6000, 200).ConfigureAwait(false);
                 if (daquPos.HasValue)
                 {
-                    await ctx.ClickScreenAsync(daquPos.Value.Item1 + 40, daquPos.Value.Item2 + 10).ConfigureAwait(false);
-                    ctx.Dm.MoveTo(daquPos.Value.Item1 + 40, daquPos.Value.Item2 + 310);
+                    await ctx.ClickScreenAsync(daquPos.Value.x + 40, daquPos.Value.y + 10).ConfigureAwait(false);
+                    ctx.Dm.MoveTo(daquPos.Value.x + 40, daquPos.Value.y + 310);
                     await ctx.DelayMsAsync(800).ConfigureAwait(false);
                 }
             }
@@ -3393,7 +3383,7 @@ internal static class ZhubaoEngine
             var qufuPos = await WaitForTextAsync(ctx, acc.QuFu, "ff0000-000000", 6000, 200).ConfigureAwait(false);
             if (qufuPos.HasValue)
             {
-                await ctx.ClickScreenAsync(qufuPos.Value.Item1 + 40, qufuPos.Value.Item2 + 10).ConfigureAwait(false);
+                await ctx.ClickScreenAsync(qufuPos.Value.x + 40, qufuPos.Value.y + 10).ConfigureAwait(false);
                 await ctx.DelayMsAsync(800).ConfigureAwait(false);
             }
             else
@@ -3443,7 +3433,7 @@ internal static class ZhubaoEngine
                 var suffixPos = await WaitForTextAsync(ctx, acc.Suffix, "fffdea-000000", 5000, 200).ConfigureAwait(false);
                 if (suffixPos.HasValue)
                 {
-                    await ctx.ClickScreenAsync(suffixPos.Value.Item1 + 30, suffixPos.Value.Item2 + 8).ConfigureAwait(false);
+                    await ctx.ClickScreenAsync(suffixPos.Value.x + 30, suffixPos.Value.y + 8).ConfigureAwait(false);
                     await ctx.DelayMsAsync(500).ConfigureAwait(false);
                 }
                 else
@@ -3529,8 +3519,8 @@ internal static class ZhubaoEngine
         ctx.LogLine("等待进入游戏…");
         // Switches back to the daily picture folder, because the month-card picture lives there.
         // The rotation folder stays active until this point.
-        SetRichangPathInternal(ctx);
-        double th = GetFindThInternal(ctx);
+        SetRichangPath(ctx);
+        double th = GetFindTh(ctx);
         await ctx.DelayMsAsync(5000).ConfigureAwait(false);
 
         // After a fixed 5 s, checks once per second for 25 s in a fixed 1280×1024 area.
@@ -3591,26 +3581,11 @@ internal static class ZhubaoEngine
         ctx.Dm.SetPath(gunhaoBase);
     }
 
-    private static void SetRichangPathInternal(ZhubaoSession ctx)
-    {
-        string richangBase = ctx.ImgRichang.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-        ctx.Dm.SetPath(richangBase);
-    }
-
-    /// <summary>
-    /// Same fallback rule as GetFindTh: outside 0.1–1.0 the threshold becomes 0.9.
-    /// </summary>
-    private static double GetFindThInternal(ZhubaoSession ctx)
-    {
-        double th = ctx.S.FindThreshold;
-        return (th >= 0.1 && th <= 1.0) ? th : 0.9;
-    }
-
     private static async Task<bool> ClickPicAsync(ZhubaoSession ctx, string picName)
     {
         var pos = await FindPicPosAsync(ctx, picName).ConfigureAwait(false);
         if (!pos.HasValue) return false;
-        await ctx.ClickImageCenterAsync(picName, pos.Value.Item1, pos.Value.Item2).ConfigureAwait(false);
+        await ctx.ClickImageCenterAsync(picName, pos.Value.x, pos.Value.y).ConfigureAwait(false);
         return true;
     }
 
@@ -3618,7 +3593,7 @@ internal static class ZhubaoEngine
     {
         var pos = await FindPicPosAsync(ctx, picName).ConfigureAwait(false);
         if (pos.HasValue)
-            await ctx.ClickImageCenterAsync(picName, pos.Value.Item1, pos.Value.Item2).ConfigureAwait(false);
+            await ctx.ClickImageCenterAsync(picName, pos.Value.x, pos.Value.y).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -3679,7 +3654,7 @@ internal static class ZhubaoEngine
     {
         var pos = await WaitForPicAsync(ctx, picName, timeoutMs, intervalMs).ConfigureAwait(false);
         if (!pos.HasValue) return false;
-        await ctx.ClickImageCenterAsync(picName, pos.Value.Item1, pos.Value.Item2).ConfigureAwait(false);
+        await ctx.ClickImageCenterAsync(picName, pos.Value.x, pos.Value.y).ConfigureAwait(false);
         return true;
     }
 
@@ -3687,7 +3662,7 @@ internal static class ZhubaoEngine
     {
         var pos = await WaitForTextAsync(ctx, text, color, timeoutMs, intervalMs).ConfigureAwait(false);
         if (!pos.HasValue) return false;
-        await ctx.ClickScreenAsync(pos.Value.Item1 + offsetX, pos.Value.Item2 + offsetY).ConfigureAwait(false);
+        await ctx.ClickScreenAsync(pos.Value.x + offsetX, pos.Value.y + offsetY).ConfigureAwait(false);
         return true;
     }
 
@@ -3701,7 +3676,7 @@ internal static class ZhubaoEngine
         ctx.RefreshClientSizeFromWindow();
         int W = ctx.ClientW <= 0 ? 1280 : ctx.ClientW;
         int H = ctx.ClientH <= 0 ? 1024 : ctx.ClientH;
-        double th = GetFindThInternal(ctx);
+        double th = GetFindTh(ctx);
         if (ctx.Dm.FindPic(171, 149, 1096, 863, picName, "000000", th, 0, out int x, out int y) != -1 && x >= 0)
             return Task.FromResult<(int x, int y)?>((x, y));
         if (ctx.Dm.FindPic(0, 0, W - 1, H - 1, picName, "000000", th, 0, out x, out y) != -1 && x >= 0)
@@ -4311,7 +4286,7 @@ internal static class ZhubaoEngine
             ctx.Ct.ThrowIfCancellationRequested();
             if (await ExecInitFlowAsync(ctx, rw, rh, th, coordX, coordY, mapIdx).ConfigureAwait(false))
                 return true;
-            ctx.LogLine("初始化失败，3秒后重试 (" + i.ToString() + "/10)");
+            ctx.LogLine("初始化失败，3秒后重试 (" + i + "/10)");
             await ctx.DelayMsAsync(3000).ConfigureAwait(false);
         }
         return false;
@@ -4332,7 +4307,7 @@ internal static class ZhubaoEngine
             ctx.Ct.ThrowIfCancellationRequested();
             if (await MaterialRunOutReturnAsync(ctx, th, rw, rh, coordX, coordY, mapIdx).ConfigureAwait(false))
                 return true;
-            ctx.LogLine("简化回图失败，3秒后重试 (" + i.ToString() + "/3)");
+            ctx.LogLine("简化回图失败，3秒后重试 (" + i + "/3)");
             await ctx.DelayMsAsync(3000).ConfigureAwait(false);
         }
         ctx.LogLine("简化回图连续失败，执行完整重新初始化");
