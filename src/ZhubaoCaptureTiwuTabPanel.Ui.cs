@@ -209,9 +209,9 @@ internal sealed class ZhubaoCaptureTiwuTabPanel : UserControl
             RebuildPointCombo();
             // Largest accepted point index for each map. Out-of-range values fall back to 0, the
             // custom entry.
-            var maxU = mapIndex == 0 ? 8 : 9;
+            var maxPoint = ZhubaoFixedPoints.GetSlotCount(mapIndex);
             var pi = slot.FixedPointIndex;
-            if (pi < 0 || pi > maxU)
+            if (pi < 0 || pi > maxPoint)
             {
                 pi = 0;
             }

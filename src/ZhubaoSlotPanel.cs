@@ -268,18 +268,18 @@ internal sealed class ZhubaoSlotPanel : UserControl
             btnGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
 
         _activateBtn.Text = "激活";
-        PrepLayoutChromeCardsButton(_activateBtn);
+        PrepToolBarButton(_activateBtn);
         _activateBtn.Click += (_, _) => OnActivateClick();
         AddLayoutCell(btnGrid, _activateBtn, 0, 0);
 
         _bindBtn.Text = "绑定";
-        PrepLayoutChromeCardsButton(_bindBtn);
+        PrepToolBarButton(_bindBtn);
         // Async lambda: the await returns control to the message loop during the 2 s bind delay.
         _bindBtn.Click += async (_, _) => await BindGameWindowAsync();
         AddLayoutCell(btnGrid, _bindBtn, 1, 0);
 
         _startBtn.Text = "开始";
-        PrepLayoutChromeCardsButton(_startBtn);
+        PrepToolBarButton(_startBtn);
         // The start button also acts as stop: with a run active it only cancels; otherwise it
         // starts a run and discards the returned task.
         _startBtn.Click += (_, _) =>
@@ -290,7 +290,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
         AddLayoutCell(btnGrid, _startBtn, 0, 1);
 
         _pauseBtn.Text = "暂停";
-        PrepLayoutChromeCardsButton(_pauseBtn);
+        PrepToolBarButton(_pauseBtn);
         _pauseBtn.Enabled = false;
         _pauseBtn.Click += (_, _) =>
         {
@@ -325,7 +325,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
     /// Sets fill docking, no margin and small horizontal padding, so each button covers its wrapper
     /// cell.
     /// </summary>
-    private static void PrepLayoutChromeCardsButton(Button b)
+    private static void PrepToolBarButton(Button b)
     {
         b.AutoSize = false;
         b.Dock = DockStyle.Fill;
@@ -810,8 +810,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
     {
         // BindWindowEx takes an int handle, so the pointer is narrowed; callers treat a return of
         // 1 as success.
-        var hh = (int)gameHwnd.ToInt64();
-        return dm.BindWindowEx(hh, "gdi", "normal", "normal", "", 0);
+        return dm.BindWindowEx((int)gameHwnd.ToInt64(), "gdi", "normal", "normal", "", 0);
     }
 
     private async Task StartAsync()
@@ -825,7 +824,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
 
         if (!LicenseManager.IsActivated())
         {
-            MessageBox.Show(owner!, "请先激活卡密后再使用。", "未激活", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(owner, "请先激活卡密后再使用。", "未激活", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -836,14 +835,14 @@ internal sealed class ZhubaoSlotPanel : UserControl
             var zhuabb = Path.Combine(_contentRoot, "img", "zhuabb");
             if (!Directory.Exists(zhuabb))
             {
-                MessageBox.Show(owner!, "缺少素材目录：\n" + zhuabb, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(owner, "缺少素材目录：\n" + zhuabb, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
             var wordFile = Path.Combine(_contentRoot, "字库.txt");
             if (!File.Exists(wordFile))
             {
-                MessageBox.Show(owner!, "缺少「字库.txt」（须在程序目录）。\n" + wordFile, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(owner, "缺少「字库.txt」（须在程序目录）。\n" + wordFile, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
         }
@@ -852,7 +851,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
             var richang = Path.Combine(_contentRoot, "img", "richang");
             if (!Directory.Exists(richang))
             {
-                MessageBox.Show(owner!, "缺少日常素材目录：\n" + richang, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(owner, "缺少日常素材目录：\n" + richang, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
         }
@@ -860,7 +859,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
         // 科举答题：周日不可开启
         if (taskTab == 1 && DateTime.Now.DayOfWeek == DayOfWeek.Sunday && _dailyTab.IsDailyKejuChecked)
         {
-            MessageBox.Show(owner!,
+            MessageBox.Show(owner,
                 "周日请勿勾选科举答题，取消勾选后重新点击「开始」。",
                 "温馨提示",
                 MessageBoxButtons.OK,
@@ -871,7 +870,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
         // 许愿：早上 8 点之前不可开启
         if (taskTab == 1 && DateTime.Now.Hour < 8 && _dailyTab.IsDailyXuyuanChecked)
         {
-            MessageBox.Show(owner!,
+            MessageBox.Show(owner,
                 "许愿功能需要早上 8 点之后才能使用，请 8 点后再开启。",
                 "温馨提示",
                 MessageBoxButtons.OK,
@@ -882,7 +881,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
         // IsWindow also catches a game window that was closed after binding.
         if (!NativeWin.IsWindow(_gameHwnd))
         {
-            MessageBox.Show(owner!, "请先绑定窗口。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(owner, "请先绑定窗口。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
 
@@ -913,7 +912,7 @@ internal sealed class ZhubaoSlotPanel : UserControl
         {
             var msg = UnwrapExceptionMessage(ex);
             UiLog("异常: " + msg);
-            MessageBox.Show(owner!, msg, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(owner, msg, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {
