@@ -3736,7 +3736,7 @@ internal static class ZhubaoEngine
         // Settings fall back as follows: threshold 0.9, range 1280×1024, wait 15 s, poll 500 ms,
         // stuck time 3 min, no-bar count 5. The range also seeds ClientW/ClientH until a real size
         // is read.
-        double th = ctx.S.FindThreshold >= 0.1 && ctx.S.FindThreshold <= 1.0 ? ctx.S.FindThreshold : 0.9;
+        double th = GetFindTh(ctx);
         int rw = ctx.S.RangeWidth <= 0 ? 1280 : ctx.S.RangeWidth;
         int rh = ctx.S.RangeHeight <= 0 ? 1024 : ctx.S.RangeHeight;
         ctx.ClientW = rw;
